@@ -121,9 +121,10 @@ namespace Lannetra.Components.PropertyStore
 
 		bool Lannetra.Components.PropertyStore.COM.IProperty.SetVersionValue2(string path, string value, string description, int expiredInSeconds)
 		{
-			// Unlike SetVersionValue, this passes the text unparsed, so the value is created from
-			// a string.
-			return ((IProperty)this).SetValue(PropertyValue.Create(path, value, description, PropertyStore.TimeSpanFromSeconds(expiredInSeconds)));
+			// Like SetVersionValue, new Version throws for a null or malformed string before
+			// anything is written.
+			var version = new Version(value);
+			return ((IProperty)this).SetValue(PropertyValue.Create(path, version, description, PropertyStore.TimeSpanFromSeconds(expiredInSeconds)));
 		}
 
 		Lannetra.Components.PropertyStore.COM.IPropertyValue Lannetra.Components.PropertyStore.COM.IProperty.GetValue()

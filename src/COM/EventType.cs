@@ -1,0 +1,10 @@
+namespace Lannetra.Components.PropertyStore.COM
+{
+	public enum EventType
+	{
+		None,
+		Created,
+		Deleted,
+		Changed,
+	}
+}

@@ -1,0 +1,15 @@
+// Stand-in for the maker's VALVAVEL LoggingV4 library, which no registry serves.
+using System.Diagnostics;
+using System.Runtime.CompilerServices;
+
+namespace VALVAVEL.Core.Diagnostics.LoggingV4
+{
+	public static class LogManager
+	{
+		[MethodImpl(MethodImplOptions.NoInlining)]
+		public static Logger GetCurrentClassLogger()
+		{
+			return new Logger(new StackFrame(1).GetMethod().DeclaringType.FullName);
+		}
+	}
+}
