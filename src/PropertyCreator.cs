@@ -42,6 +42,8 @@ namespace Lannetra.Components.PropertyStore
 		private enum HResult
 		{
 			ERROR_SHARING_VIOLATION = unchecked((int)0x80070020),
+			// What .NET on Linux gives when another open holds the file's lock.
+			EWOULDBLOCK = 11,
 		}
 
 		static readonly private Logger ValvavelLogger;
@@ -384,8 +386,8 @@ namespace Lannetra.Components.PropertyStore
 		private static bool IsSharingViolation(IOException e)
 		{
 			// Compares the HRESULT of the exception with the Win32 sharing-violation code wrapped
-			// as an HRESULT.
-			if (Marshal.GetHRForException(e) == (int)HResult.ERROR_SHARING_VIOLATION)
+			// as an HRESULT, and with the error code of a file lock held elsewhere.
+			if (Enum.IsDefined(typeof(HResult), Marshal.GetHRForException(e)))
 			{
 				return true;
 			}

@@ -308,6 +308,7 @@ namespace Lannetra.Components.PropertyStore
             // The property's own handlers run before the store-level subscribers.
             property.PropertyChanged(pcea);
             Extensions.PropertyChanged(PropertyChangedInternal, this, pcea);
+            Extensions.PropertyChanged(ComPropertyChangedInternal, pcea);
         }
 
         private event EventHandler<PropertyChangeEventArgs> PropertyChangedInternal;
@@ -315,6 +316,13 @@ namespace Lannetra.Components.PropertyStore
         {
             add => PropertyChangedInternal += value;
             remove => PropertyChangedInternal -= value;
+        }
+
+        private event COM.OnPropertyChanged ComPropertyChangedInternal;
+        event COM.OnPropertyChanged COM.IPropertyStore.PropertyChanged
+        {
+            add => ComPropertyChangedInternal += value;
+            remove => ComPropertyChangedInternal -= value;
         }
 
         private void OnChanged(object source, FileSystemEventArgs e)

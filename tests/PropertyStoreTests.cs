@@ -1,6 +1,7 @@
 using System;
 using System.IO;
 using System.Threading;
+using System.Threading.Tasks;
 using Xunit;
 
 namespace Lannetra.Components.PropertyStore.Tests
@@ -105,6 +106,23 @@ namespace Lannetra.Components.PropertyStore.Tests
 			using IPropertyStore other = OpenStore();
 			Assert.Equal(7, (int)other.GetProperty("GetOrCreate").GetValue());
 			Assert.Equal(2, (int)other.GetProperty("Set").GetValue());
+		}
+
+		[Fact]
+		public async Task SetValue_OnAFileHeldByAnotherOpen_IsRetriedUntilItIsReleased()
+		{
+			IProperty property = Store.CreateProperty("Held", 1);
+			Task<bool> setting;
+
+			using (new FileStream(FileOf("Held"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
+			{
+				setting = Task.Run(() => property.SetValue(null, 2));
+				Thread.Sleep(200);
+				Assert.False(setting.IsCompleted);
+			}
+
+			Assert.True(await setting);
+			Assert.Equal(2, (int)property.GetValue());
 		}
 
 		[Fact]

@@ -6,6 +6,11 @@ namespace Lannetra.Components.PropertyStore.COM
 	/// </summary>
 	public interface IPropertyStore
 	{
+		/// <summary>
+		/// Raised for each property file of the folder that is created, changed or deleted.
+		/// </summary>
+		event OnPropertyChanged PropertyChanged;
+
 		string Name { get; }
 
 		IProperty GetProperty(string name);
