@@ -295,7 +295,7 @@ namespace Lannetra.Components.PropertyStore
 						fileStream.Write(text, 0, text.Length);
 						// Shortens the file when the new text is smaller than the old one.
 						fileStream.SetLength(text.Length);
-						break;
+						return true;
 					}
 				}
 				catch (IOException e)
@@ -330,7 +330,7 @@ namespace Lannetra.Components.PropertyStore
 				break;
 			}
 			while (retry);
-			return true;
+			return false;
 		}
 
 		/// <summary>

@@ -170,6 +170,8 @@ namespace Lannetra.Components.PropertyStore
             if (disposing)
             {
                 _watcher.Dispose();
+                // Wakes a consumer blocked on the event, so that it sees the flag and ends.
+                _wait.Set();
                 _wait.Dispose();
             }
 
@@ -240,10 +242,10 @@ namespace Lannetra.Components.PropertyStore
             {
                 try
                 {
-                    // The loop has no exit condition of its own. It ends when waiting throws, for
-                    // example after Dispose has disposed the event, and that exception is logged
-                    // as a warning.
-                    while (_wait.WaitOne())
+                    // The loop ends when Dispose has set the flag and woken it, or when waiting
+                    // throws, for example on the event Dispose has disposed; that exception is
+                    // logged as a warning.
+                    while (_wait.WaitOne() && !_disposed)
                     {
                         foreach (var key in _pending)
                         {

@@ -109,13 +109,14 @@ namespace Lannetra.Components.PropertyStore.Tests
 		}
 
 		[Fact]
-		public async Task SetValue_OnAFileHeldByAnotherOpen_IsRetriedUntilItIsReleased()
+		public async Task SetValue_OnAFileHeldByAnotherOpen_IsRetriedUntilItIsReleased_ElseFails()
 		{
 			IProperty property = Store.CreateProperty("Held", 1);
 			Task<bool> setting;
 
 			using (new FileStream(FileOf("Held"), FileMode.Open, FileAccess.ReadWrite, FileShare.None))
 			{
+				Assert.False(property.SetValue(null, 3));
 				setting = Task.Run(() => property.SetValue(null, 2));
 				Thread.Sleep(200);
 				Assert.False(setting.IsCompleted);
