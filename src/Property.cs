@@ -216,9 +216,9 @@ namespace Lannetra.Components.PropertyStore
 		{
 			return PropertyCreator.GetValue(FileInfo, null);
 		}
-		PropertyValue IProperty.GetValue(string xpath)
+		PropertyValue IProperty.GetValue(string path)
 		{
-			return PropertyCreator.GetValue(FileInfo, xpath);
+			return PropertyCreator.GetValue(FileInfo, path);
 		}
 
 		PropertyValue IProperty.GetAggregatedValue()

@@ -335,9 +335,9 @@ namespace Lannetra.Components.PropertyStore
 
 		/// <summary>
 		/// With aggregate true the document is read through ReadAggregatedProperty instead of
-		/// ReadProperty; a null xpath is passed on as given.
+		/// ReadProperty; a null path is passed on as given.
 		/// </summary>
-		internal static PropertyValue GetValue(FileInfo fileInfo, string xpath, bool aggregate = false)
+		internal static PropertyValue GetValue(FileInfo fileInfo, string path, bool aggregate = false)
 		{
 			Retry retry = new Retry();
 			do
@@ -348,7 +348,7 @@ namespace Lannetra.Components.PropertyStore
 					{
 						DebugDelay();
 						XDocument document = XDocument.Load(fileStream);
-						return aggregate ? PropertyDocument.ReadAggregatedProperty(document, xpath) : PropertyDocument.ReadProperty(document, xpath); 
+						return aggregate ? PropertyDocument.ReadAggregatedProperty(document, path) : PropertyDocument.ReadProperty(document, path); 
 					}
 				}
 				catch (IOException e)

@@ -61,22 +61,22 @@ namespace Lannetra.Components.PropertyStore
 		/// <summary>
 		/// The unexpired value at exactly the path; a null path reads the value without a path.
 		/// </summary>
-		internal static PropertyValue ReadProperty(XDocument document, string xpath)
+		internal static PropertyValue ReadProperty(XDocument document, string path)
 		{
 			Type type = GetTypeFromDocument(document);
-			XElement element = Unexpired(document).FirstOrDefault(e => (string)e.Attribute("path") == xpath);
-			return element == null ? null : new PropertyValue(type, Read(element, type), xpath, (string)element.Attribute("description"), null);
+			XElement element = Unexpired(document).FirstOrDefault(e => (string)e.Attribute("path") == path);
+			return element == null ? null : new PropertyValue(type, Read(element, type), path, (string)element.Attribute("description"), null);
 		}
 
 		/// <summary>
 		/// Combines the unexpired values at the path and below it (all of them for a null path):
 		/// Boolean any true, Int32 the sum, String joined with new lines, Version the highest.
 		/// </summary>
-		internal static PropertyValue ReadAggregatedProperty(XDocument document, string xpath)
+		internal static PropertyValue ReadAggregatedProperty(XDocument document, string path)
 		{
 			Type type = GetTypeFromDocument(document);
 			List<object> values = Unexpired(document)
-				.Where(e => xpath == null || IsAtOrBelow((string)e.Attribute("path"), xpath))
+				.Where(e => path == null || IsAtOrBelow((string)e.Attribute("path"), path))
 				.Select(e => Read(e, type))
 				.ToList();
 			if (values.Count == 0)
@@ -88,12 +88,12 @@ namespace Lannetra.Components.PropertyStore
 				: type == typeof(int) ? values.Cast<int>().Sum()
 				: type == typeof(Version) ? values.Cast<Version>().Max()
 				: (object)string.Join(Environment.NewLine, values);
-			return new PropertyValue(type, value, xpath, null, null);
+			return new PropertyValue(type, value, path, null, null);
 		}
 
-		private static bool IsAtOrBelow(string path, string xpath)
+		private static bool IsAtOrBelow(string valuePath, string path)
 		{
-			return path != null && (path == xpath || path.StartsWith(xpath + "/", StringComparison.Ordinal));
+			return valuePath != null && (valuePath == path || valuePath.StartsWith(path + "/", StringComparison.Ordinal));
 		}
 
 		private static IEnumerable<XElement> Unexpired(XDocument document)
